@@ -1,5 +1,6 @@
 using UnityEngine;
 using Normal.Realtime;
+using Normal.Realtime.Serialization;
 
 // Synced user information
 
@@ -10,6 +11,98 @@ public partial class userDisplaySyncModel {
     /// change event used below.
     /// </summary>
     [RealtimeProperty(1, true, true)] private string _userInformation = "";
+}
+
+public partial class userDisplaySyncModel : IModel {
+    private LocalChangeCache<LocalCacheEntry> _cache;
+
+    private struct LocalCacheEntry {
+        public bool userInformationSet;
+        public string userInformation;
+    }
+
+    private enum PropertyID {
+        UserInformation = 1,
+    }
+
+    public delegate void UserInformationDidChange(userDisplaySyncModel model, string value);
+    public event UserInformationDidChange userInformationDidChange;
+
+    public userDisplaySyncModel() {
+        _cache = new LocalChangeCache<LocalCacheEntry>();
+    }
+
+    public string userInformation {
+        get {
+            return _cache.LookForValueInCache(_userInformation, entry => entry.userInformationSet, entry => entry.userInformation);
+        }
+        set {
+            if (value == userInformation)
+                return;
+
+            _cache.UpdateLocalCache(entry => {
+                entry.userInformationSet = true;
+                entry.userInformation = value;
+                return entry;
+            });
+            FireUserInformationDidChange(value);
+        }
+    }
+
+    public void FireUserInformationDidChange(string value) {
+        try {
+            if (userInformationDidChange != null)
+                userInformationDidChange(this, value);
+        } catch (System.Exception exception) {
+            Debug.LogException(exception);
+        }
+    }
+
+    public int WriteLength(StreamContext context) {
+        int length = 0;
+        if (context.fullModel) {
+            // Flatten the cache into the model before a full write
+            _userInformation = userInformation;
+            _cache.Clear();
+            length += WriteStream.WriteStringLength((uint)PropertyID.UserInformation, _userInformation);
+        } else if (context.reliableChannel) {
+            LocalCacheEntry entry = _cache.localCache;
+            if (entry.userInformationSet)
+                length += WriteStream.WriteStringLength((uint)PropertyID.UserInformation, entry.userInformation);
+        }
+        return length;
+    }
+
+    public void Write(WriteStream stream, StreamContext context) {
+        if (context.fullModel) {
+            stream.WriteString((uint)PropertyID.UserInformation, _userInformation);
+        } else if (context.reliableChannel) {
+            LocalCacheEntry entry = _cache.localCache;
+            if (entry.userInformationSet) {
+                _cache.PushLocalCacheToInflight(context.updateID);
+                stream.WriteString((uint)PropertyID.UserInformation, entry.userInformation);
+            }
+        }
+    }
+
+    public void Read(ReadStream stream, StreamContext context) {
+        bool userInformationExistsInChangeCache = _cache.ValueExistsInCache(entry => entry.userInformationSet, false);
+
+        if (context.deltaUpdatesOnly && context.reliableChannel)
+            _cache.RemoveUpdateFromInflight(context.updateID);
+
+        uint propertyID;
+        while (stream.ReadNextPropertyID(out propertyID)) {
+            if (propertyID == (uint)PropertyID.UserInformation) {
+                string previousValue = _userInformation;
+                _userInformation = stream.ReadString();
+                if (!userInformationExistsInChangeCache && _userInformation != previousValue)
+                    FireUserInformationDidChange(_userInformation);
+            } else {
+                stream.SkipProperty();
+            }
+        }
+    }
 }
 
 [AddComponentMenu("RalroLor/Network/User Display Sync")]

@@ -1,0 +1,14 @@
+using UnityEngine;
+
+public class userDisplayUpdater : MonoBehaviour {
+	public TextMesh _textMesh;
+
+	void Start() {
+		_textMesh = GetComponent<TextMesh>();
+	}
+
+	public void updateUserInfo(string info){
+		_textMesh.text = info;
+	}
+
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+public class userPlatformFunctions : MonoBehaviour {
+	public string platform {
+		get { return Application.platform.ToString(); }
+	}
+
+}
