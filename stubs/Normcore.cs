@@ -93,7 +93,7 @@ namespace Normal.Realtime {
         }
 
         public void Tick() {
-            foreach (Binding sender in _bindings.ToArray()) {
+            foreach (Binding sender in _bindings) {
                 StreamContext delta = new StreamContext { reliableChannel = true, deltaUpdatesOnly = true, updateID = ++_lastUpdateID };
                 byte[] update = Write(sender.model, delta);
                 if (update.Length == 0)
