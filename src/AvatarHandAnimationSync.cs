@@ -121,7 +121,7 @@ public class avatarHandAnimationSync : RealtimeComponent {
     private avatarHandAnimationSyncModel _model;
     public bool isModelNull;
 
-    void Start() {
+    void Awake() {
         _avatarAnimation = GetComponent<Animation>();
     }
 

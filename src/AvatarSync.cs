@@ -113,7 +113,7 @@ public class AvatarSync : RealtimeComponent {
     private AvatarSyncModel _model;
     public bool isModelNull;
 
-    void Start() {
+    void Awake() {
         _avatarActivator = GetComponent<avatarActivator>();
     }
 

@@ -116,7 +116,7 @@ public class presentationSync : RealtimeComponent {
     private presentationSyncModel _model;
     public bool isModelNull;
 
-    void Start() {
+    void Awake() {
         _presentationSyncUpdater = GetComponent<presentationSyncUpdater>();
     }
 

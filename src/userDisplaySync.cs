@@ -111,7 +111,7 @@ public class userDisplaySync : RealtimeComponent {
     private userDisplaySyncModel _model;
     public bool isModelNull;
 
-    void Start() {
+    void Awake() {
         _userDisplayUpdater = GetComponent<userDisplayUpdater>();
     }
 

@@ -3,7 +3,7 @@ using UnityEngine;
 public class userDisplayUpdater : MonoBehaviour {
 	public TextMesh _textMesh;
 
-	void Start() {
+	void Awake() {
 		_textMesh = GetComponent<TextMesh>();
 	}
 

@@ -7,6 +7,8 @@ using Xunit;
 public class SyncTests {
     private readonly GameObject a = Program.CreatePlayer(true, 2);
     private readonly GameObject b = Program.CreatePlayer(false, 0);
+    // A client whose model is bound before its Start runs, as for an avatar spawned on joining.
+    private readonly GameObject c = Program.CreatePlayer(false, 0);
 
     private static string ActiveAvatar(GameObject player) {
         return string.Join(",", player.GetComponent<avatarActivator>().avatars.Where(x => x.activeSelf).Select(x => x.name));
@@ -19,6 +21,8 @@ public class SyncTests {
         room.Tick();
         Assert.Equal("wave", a.GetComponent<Animation>().playingClip);
         Assert.Equal("wave", b.GetComponent<Animation>().playingClip);
+        room.Join(c.GetComponent<RealtimeView>());
+        Assert.Equal("wave", c.GetComponent<Animation>().playingClip);
 
         b.GetComponent<avatarHandAnimationSync>().SetAvatarAnimName("  ");
         room.Tick();
@@ -34,6 +38,8 @@ public class SyncTests {
         room.Tick();
         Assert.Equal("cat", ActiveAvatar(a));
         Assert.Equal("cat", ActiveAvatar(b));
+        room.Join(c.GetComponent<RealtimeView>());
+        Assert.Equal("cat", ActiveAvatar(c));
     }
 
     [Fact]
@@ -70,6 +76,8 @@ public class SyncTests {
         room.Tick();
         Assert.Equal("alice", a.GetComponent<presentationSyncUpdater>().presenter);
         Assert.Equal("alice", b.GetComponent<presentationSyncUpdater>().presenter);
+        room.Join(c.GetComponent<RealtimeView>());
+        Assert.Equal("alice", c.GetComponent<presentationSyncUpdater>().presenter);
     }
 
     [Fact]
@@ -79,6 +87,8 @@ public class SyncTests {
         room.Tick();
         Assert.Equal("Ann, teacher", a.GetComponent<TextMesh>().text);
         Assert.Equal("Ann, teacher", b.GetComponent<TextMesh>().text);
+        room.Join(c.GetComponent<RealtimeView>());
+        Assert.Equal("Ann, teacher", c.GetComponent<TextMesh>().text);
     }
 
     [Fact]
