@@ -127,9 +127,9 @@ public class userDisplaySync : RealtimeComponent {
         _userDisplayUpdater.updateUserInfo(_model.userInformation);
     }
 
-    public void SetUserInfo(string newID) {
+    public void SetUserInfo(string newUserInfo) {
         // Throws if called before the model has been bound.
-        _model.userInformation = newID;
+        _model.userInformation = newUserInfo;
     }
 
     private void UserInformationDidChange(userDisplaySyncModel model, string value) {
